@@ -64,6 +64,7 @@ namespace VallaTix
 		public virtual void BufferClear()
 		{
 			RXIndex = 0;
+			fReadDataStream.SetLength(0);
 			fReadDataStream.Seek(0L, SeekOrigin.Begin);
 		}
 
@@ -73,6 +74,15 @@ namespace VallaTix
 			{
 				fReadDataStream.Seek(0L, SeekOrigin.Begin);
 				return fReadDataStream;
+			}
+		}
+
+		public MemoryStream WriteDataStream
+		{
+			get
+			{
+				fWriteDataStream.Seek(0L, SeekOrigin.Begin);
+				return fWriteDataStream;
 			}
 		}
 

@@ -9,6 +9,14 @@ namespace VallaTix
 
 		private ushort chk;
 
+		public bool CheckSumOK
+		{
+			get
+			{
+				return chk == 0;
+			}
+		}
+
 		public override void ByteToBuffer(byte b)
 		{
 			base.ByteToBuffer(b);

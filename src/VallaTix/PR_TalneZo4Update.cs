@@ -51,6 +51,8 @@ namespace VallaTix
 			chk = CheckSum.CRC_ITT(Buffer, l);
 			Buffer[l ] = (byte)(chk >> 8 );
 			Buffer[l + 1] = (byte)(chk & 0xff);
+			WriteDataStream.SetLength(0);
+			WriteDataStream.Write(Buffer, 0, l + 2);
 		}
 
 

@@ -100,7 +100,7 @@ namespace VallaTix
 			}
 			if (LastPort.Length > 0)
 			{
-				int i = portnames.BinarySearch(LastPort);
+				int i = portnames.IndexOf(LastPort);
 				if (i >= 0)
 				{
 					portnames.RemoveAt(i);
