@@ -72,9 +72,10 @@ namespace VallaTix.Tests
 			foreach (byte b in Request)
 				m.ByteToBuffer(b);
 			Assert.True(m.CheckSumOK);
+			byte[] changed = (byte[])Request.Clone();
+			changed[3] = 0x01;
 			m.BufferClear();
-			m.ByteToBuffer(0x02);
-			foreach (byte b in new ArraySegment<byte>(Request, 1, 7))
+			foreach (byte b in changed)
 				m.ByteToBuffer(b);
 			Assert.False(m.CheckSumOK);
 			m.BufferClear();
