@@ -73,11 +73,11 @@ namespace VallaTix
 			{
 				if (ftdiKey.SubKeyCount > 0)
 				{
-					string n = USBName[No].ToLower();
+					string usbPrefix = USBName[No].ToLower();
 					foreach (string str in ftdiKey.GetSubKeyNames())
 					{
-						string s2 = str.Substring(0, n.Length).ToLower();
-						if (n == s2)
+						string keyPrefix = str.Substring(0, usbPrefix.Length).ToLower();
+						if (usbPrefix == keyPrefix)
 						{
 							RegistryKey devKey = ftdiKey.OpenSubKey(str);
 							RegistryKey paramKey = devKey.OpenSubKey("0000\\Device Parameters");
