@@ -108,9 +108,7 @@ namespace VallaTix
 				}
 			}
 
-			string[] allPortNames = new string[portnames.Count];
-			portnames.CopyTo(allPortNames);
-			return allPortNames;
+			return portnames.ToArray();
 		}
 
 		public bool OpenComPort(string aPortName, int aBaudrate, byte aDataBits, byte aStopBits, byte aParity)
